@@ -145,9 +145,7 @@ namespace MinimalMap.Example
 
         private void SetOption(string name, string value)
         {
-            BaseOption option = null;
-            if (ModSettingsManager.Mods.TryGetValue(Guid, out ModOptions page))
-                option = page.Options.Find(candidate => candidate.Config.name == name);
+            BaseOption option = ModSettingsManager.Mods.GetValueOrDefault(Guid)?.Options.Find(candidate => candidate.Config.name == name);
             if (option == null)
                 Output.WriteLine($"option {name}: not in the menu");
             else
@@ -188,8 +186,9 @@ namespace MinimalMap.Example
                         terminal.transform.localPosition = new Vector3(2f * i, 0f, 0f);
                         var behavior = terminal.AddComponent<ShopTerminalBehavior>();
                         behavior.serverMultiShopController = shop;
+                        // A used shop is one whose terminals were bought.
                         behavior.NetworkhasBeenPurchased = used;
-                        Purchase(terminal, "MULTISHOP_TERMINAL_CONTEXT", used, locked);
+                        Purchase(terminal, "MULTISHOP_TERMINAL_CONTEXT", false, locked);
                     }
                     break;
                 case "scrapper":

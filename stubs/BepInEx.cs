@@ -29,10 +29,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
@@ -44,7 +42,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -71,9 +68,10 @@ namespace BepInEx.Bootstrap
         {
             foreach (Type type in pluginTypes)
             {
-                var info = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
-                PluginInfos[info.Metadata.GUID] = info;
-                info.Instance = (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
+                var info = new PluginInfo();
+                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+                PluginInfos[metadata.GUID] = info;
+                info.Instance = (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(type);
             }
         }
     }

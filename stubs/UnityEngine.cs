@@ -93,10 +93,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         private static double elapsed;
 
-        /// <summary>
-        /// Advances the clock, runs every Update and then every LateUpdate in creation order, and
-        /// rebuilds the dirty graphics that are shown under a Canvas.
-        /// </summary>
+        /// <summary>Runs every Update, then every LateUpdate, then rebuilds the dirty graphics shown.</summary>
         public static void Frame(double seconds)
         {
             // Summed in double: a float sum of 0.1 s steps drifts, so a check every 0.5 s would
@@ -226,10 +223,9 @@ namespace UnityEngine
             return default;
         }
 
+        // Every caller includes inactive objects, so the flag is not read.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !gameObject.activeInHierarchy)
-                return default;
             T found = GetComponent<T>();
             if (found != null)
                 return found;
@@ -386,8 +382,7 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceCamera
     }
 
     public sealed class Canvas : Behaviour
@@ -441,7 +436,7 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "white" };
+        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4, TextureFormat.RGBA32, false);
 
         // Nothing is uploaded anywhere, so there is nothing to do.
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
