@@ -71,7 +71,12 @@ namespace RiskOfOptions.Options
     /// <summary>One control on a mod's page: what it shows, and what a player's input writes.</summary>
     public abstract class BaseOption
     {
-        public abstract BaseOptionConfig Config { get; }
+        protected BaseOption(BaseOptionConfig config)
+        {
+            Config = config;
+        }
+
+        public BaseOptionConfig Config { get; }
         public abstract string Shown { get; }
         public abstract void Set(string input);
     }
@@ -79,15 +84,12 @@ namespace RiskOfOptions.Options
     public sealed class CheckBoxOption : BaseOption
     {
         private readonly ConfigEntry<bool> entry;
-        private readonly CheckBoxConfig config;
 
-        public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config)
+        public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config) : base(config)
         {
             entry = configEntry;
-            this.config = config;
         }
 
-        public override BaseOptionConfig Config => config;
         public override string Shown => entry.Value ? "on" : "off";
 
         public override void Set(string input)
@@ -101,13 +103,12 @@ namespace RiskOfOptions.Options
         private readonly ConfigEntry<int> entry;
         private readonly IntSliderConfig config;
 
-        public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config)
+        public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config) : base(config)
         {
             entry = configEntry;
             this.config = config;
         }
 
-        public override BaseOptionConfig Config => config;
         public override string Shown => string.Format(config.formatString, entry.Value);
 
         // The slider cannot be dragged past its ends.

@@ -381,8 +381,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera
+        ScreenSpaceOverlay
     }
 
     public sealed class Canvas : Behaviour
