@@ -63,15 +63,15 @@ namespace MinimalMap
 
         internal static void Background(VertexHelper mesh, Vector2 halfSize, float pixel)
         {
-            Color32 fill = new Color32(27, 34, 39, 119);
-            Color32 border = new Color32(0, 0, 0, 77);
+            Color32 rim = new Color32(27, 34, 39, 119);
+            Color32 interior = new Color32(0, 0, 0, 77);
             int first = mesh.currentVertCount;
             // Appends three 5-vertex rings at first, first+5 and first+10: a transparent outer
             // edge, then two opaque rings inset in screen pixels. The triangle indices below
             // depend on this order.
-            PanelCorners(mesh, halfSize, 0f, new Color32(fill.r, fill.g, fill.b, 0));
-            PanelCorners(mesh, halfSize, 1.4f * pixel, fill);
-            PanelCorners(mesh, halfSize, 2.6f * pixel, border);
+            PanelCorners(mesh, halfSize, 0f, new Color32(rim.r, rim.g, rim.b, 0));
+            PanelCorners(mesh, halfSize, 1.4f * pixel, rim);
+            PanelCorners(mesh, halfSize, 2.6f * pixel, interior);
             // Each band joins ring k to ring k+1. Wrapping with (i+1)%5 closes the pentagon.
             for (int ring = 0; ring < 2; ring++)
             {
