@@ -432,22 +432,22 @@ namespace MinimalMap
             float fit = Mathf.Min(availableHalf.x, availableHalf.y);
             // Units per meter, measured to the nearest edge. With a 104-tall frame, 100% icons and
             // 150 m: (52−9)/150 ≈ 0.29. Range is at least 50, so this never divides by zero.
-            float world = fit / settings.RangeMeters(overview);
+            float unitsPerMeter = fit / settings.RangeMeters(overview);
             Canvas root = canvas.rootCanvas;
             // RectTransformUtility expects a null camera for overlay canvases.
             Camera uiCamera = root.renderMode == RenderMode.ScreenSpaceOverlay ? null : Hud.cameraRigController.uiCam;
             Vector2 frameCentre = RectTransformUtility.WorldToScreenPoint(uiCamera, rectTransform.position);
-            Vector2 sized = RectTransformUtility.WorldToScreenPoint(uiCamera, rectTransform.TransformPoint(Vector3.right));
+            Vector2 unitRight = RectTransformUtility.WorldToScreenPoint(uiCamera, rectTransform.TransformPoint(Vector3.right));
             // Measures how many screen pixels one local unit covers, so pixel is local units per
             // screen pixel. The clamp to 0.75–8 keeps pixel between 0.125 and about 1.33.
-            float pixel = 1f / Mathf.Clamp((sized - frameCentre).magnitude, 0.75f, 8f);
+            float pixel = 1f / Mathf.Clamp((unitRight - frameCentre).magnitude, 0.75f, 8f);
             Glyphs.Background(mesh, half, pixel);
             foreach (Landmark item in landmarks)
             {
                 if (!settings.Visible[(int)item.Kind].Value)
                     continue;
                 Vector2 delta = new Vector2(item.Position.x - origin.x, item.Position.z - origin.z);
-                Vector2 point = new Vector2(Vector2.Dot(delta, right), Vector2.Dot(delta, up)) * world;
+                Vector2 point = new Vector2(Vector2.Dot(delta, right), Vector2.Dot(delta, up)) * unitsPerMeter;
                 float edge = Mathf.Max(Mathf.Abs(point.x) / availableHalf.x, Mathf.Abs(point.y) / availableHalf.y);
                 if (edge > 1f)
                 {
